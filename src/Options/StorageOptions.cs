@@ -1,0 +1,6 @@
+namespace AllaNia.Options;
+
+public sealed class StorageOptions
+{
+    public string RootPath { get; set; } = "";
+}

@@ -1,0 +1,3 @@
+namespace AllaNia.Services;
+
+public sealed record FacebookProfile(string Id, string Name);

@@ -1,0 +1,3 @@
+namespace AllaNia.Services;
+
+public sealed record FacebookToken(string AccessToken, long? ExpiresInSeconds);
