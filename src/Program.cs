@@ -15,6 +15,7 @@ builder.Services.Configure<StorageOptions>(builder.Configuration.GetSection("Sto
 builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = 1024L * 1024L * 1024L);
 builder.Services.AddHttpClient<FacebookOAuthService>();
 builder.Services.AddHttpClient<FacebookSyncService>();
+builder.Services.AddHostedService<PublishWorker>();
 
 var app = builder.Build();
 

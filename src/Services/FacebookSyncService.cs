@@ -32,10 +32,7 @@ public sealed class FacebookSyncService(HttpClient http, AppDbContext db, IOptio
             var pageId = item.GetProperty("id").GetString()!;
             var page = pages.SingleOrDefault(x => x.FacebookPageId == pageId);
             if (page is null)
-            {
-                page = new FacebookPage { FacebookAccountId = account.Id, FacebookPageId = pageId };
-                db.FacebookPages.Add(page);
-            }
+                db.FacebookPages.Add(page = new FacebookPage { FacebookAccountId = account.Id, FacebookPageId = pageId });
 
             page.Name = item.GetProperty("name").GetString()!;
             page.AccessToken = item.GetProperty("access_token").GetString()!;

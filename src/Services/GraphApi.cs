@@ -4,9 +4,7 @@ namespace AllaNia.Services;
 
 public static class GraphApi
 {
-    /// <summary>
-    /// Reads a Graph answer, and throws with Facebook's own message when the answer is an error.
-    /// </summary>
+    // Throws with Facebook's own message when the answer is an error.
     public static async Task<JsonElement> ReadAsync(Task<HttpResponseMessage> request, CancellationToken cancellationToken)
     {
         using var response = await request;

@@ -4,22 +4,34 @@ using System.Collections.Concurrent;
 using System.Net;
 using FacebookGraph;
 
-var app = WebApplication.CreateBuilder(args).Build();
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = null);
+var published = new ConcurrentDictionary<string, (string? Caption, byte[] Bytes)>();
+builder.Services.AddSingleton(published);
+var app = builder.Build();
 
 var users = new ConcurrentDictionary<string, Account>();
 var pages = new ConcurrentDictionary<string, Account>();
 var pagesOfToken = new ConcurrentDictionary<string, Account[]>();
 var codes = new ConcurrentDictionary<string, Account>();
+var reels = new ConcurrentDictionary<string, (Account Page, byte[]? Bytes)>();
 
 string NewId() => Random.Shared.NextInt64(100_000_000_000, 999_999_999_999).ToString();
-string NewToken() => Convert.ToHexString(Guid.NewGuid().ToByteArray());
-IResult Error(string message) => Results.Json(new { error = new { message, type = "OAuthException", code = 190 } }, statusCode: 400);
+string NewToken() => Guid.NewGuid().ToString("N");
+async Task<byte[]> BytesOf(Stream stream)
+{
+    using var buffer = new MemoryStream();
+    await stream.CopyToAsync(buffer);
+    return buffer.ToArray();
+}
+
+IResult Error(string message) => Results.Json(new { error = new { message } }, statusCode: 400);
 
 app.MapGet("/{version}/dialog/oauth", (string redirect_uri, string? state, string? decision, string? name, string? pageNames) =>
 {
     var back = $"{redirect_uri}?state={Uri.EscapeDataString(state ?? "")}";
     if (decision == "deny")
-        return Results.Redirect(back + "&error=access_denied&error_description=" + Uri.EscapeDataString("Permissions error: the user denied the request."));
+        return Results.Redirect(back + "&error=access_denied&error_description=" + Uri.EscapeDataString("Permissions error"));
 
     if (decision == "allow" && !string.IsNullOrWhiteSpace(name))
     {
@@ -45,7 +57,7 @@ app.MapGet("/{version}/dialog/oauth", (string redirect_uri, string? state, strin
 });
 
 app.MapGet("/{version}/oauth/access_token", (string code) => codes.TryRemove(code, out var user)
-    ? Results.Json(new { access_token = user.Token, token_type = "bearer", expires_in = 5_184_000 })
+    ? Results.Json(new { access_token = user.Token, expires_in = 5_184_000 })
     : Error("Invalid verification code format."));
 
 app.MapGet("/{version}/me", (string access_token) => users.Values.FirstOrDefault(x => x.Token == access_token) is { } user
@@ -55,5 +67,49 @@ app.MapGet("/{version}/me", (string access_token) => users.Values.FirstOrDefault
 app.MapGet("/{version}/me/accounts", (string access_token) => pagesOfToken.TryGetValue(access_token, out var owned)
     ? Results.Json(new { data = owned.Select(x => new { id = x.Id, name = x.Name, access_token = x.Token }) })
     : Error("Invalid OAuth access token."));
+
+IResult Publish(string id, Account page, string kind, string? caption, byte[] bytes)
+{
+    published[id] = (caption, bytes);
+    Console.WriteLine($"Published {kind} on Page {page.Name}: \"{caption}\" ({bytes.Length} bytes)");
+    return Results.Json(new { id });
+}
+
+app.MapPost("/{version}/{pageId}/{edge}", async (string pageId, string edge, HttpRequest request) =>
+{
+    var form = await request.ReadFormAsync();
+    if (pages.Values.FirstOrDefault(x => x.Id == pageId && x.Token == form["access_token"]) is not { } page)
+        return Error("Invalid OAuth access token.");
+
+    if (edge == "feed")
+        return Publish($"{page.Id}_{NewId()}", page, "text", form["message"], []);
+
+    if (edge == "photos" && form.Files["source"] is { } photo)
+        return Publish($"{page.Id}_{NewId()}", page, "photo", form["caption"], await BytesOf(photo.OpenReadStream()));
+
+    if (edge == "video_reels" && form["upload_phase"] == "start")
+    {
+        var videoId = NewId();
+        reels[videoId] = (page, null);
+        return Results.Json(new { video_id = videoId, upload_url = $"{request.Scheme}://{request.Host}/upload/{videoId}" });
+    }
+
+    if (edge == "video_reels" && form["upload_phase"] == "finish" && reels.TryRemove(form["video_id"].ToString(), out var reel) && reel.Page == page && reel.Bytes is { } bytes)
+        return Publish(form["video_id"]!, page, "reel", form["description"], bytes);
+
+    return Error("Unsupported request or missing parameter.");
+});
+
+app.MapPost("/upload/{videoId}", async (string videoId, HttpRequest request) =>
+{
+    var bytes = await BytesOf(request.Body);
+    if (!reels.TryGetValue(videoId, out var reel) || request.Headers.Authorization != "OAuth " + reel.Page.Token)
+        return Error("Invalid OAuth access token.");
+    if (request.Headers["file_size"] != bytes.Length.ToString())
+        return Error("The uploaded bytes do not match file_size.");
+
+    reels[videoId] = (reel.Page, bytes);
+    return Results.Json(new { success = true });
+});
 
 app.Run();

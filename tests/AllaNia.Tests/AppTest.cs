@@ -10,12 +10,11 @@ using Microsoft.Extensions.Http;
 
 namespace AllaNia.Tests;
 
-// The app on a temporary SQLite file and upload folder; its HttpClients reach the stand-in in-process.
 public abstract class AppTest : IDisposable
 {
     protected static readonly string Later = DateTime.UtcNow.AddDays(2).ToString("yyyy-MM-dd") + "T09:00";
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
-    private readonly WebApplicationFactory<FacebookGraph.Account> stub = new();
+    protected readonly WebApplicationFactory<FacebookGraph.Account> Stub = new();
     private readonly WebApplicationFactory<AppDbContext> app;
     protected readonly HttpClient Client;
 
@@ -25,7 +24,7 @@ public abstract class AppTest : IDisposable
             .UseSetting("ConnectionStrings:Default", $"Data Source={folder}/test.db")
             .UseSetting("Storage:RootPath", folder)
             .ConfigureServices(services => services.ConfigureAll<HttpClientFactoryOptions>(options =>
-                options.HttpMessageHandlerBuilderActions.Add(handler => handler.PrimaryHandler = stub.Server.CreateHandler()))));
+                options.HttpMessageHandlerBuilderActions.Add(handler => handler.PrimaryHandler = Stub.Server.CreateHandler()))));
         Client = app.CreateClient(new() { AllowAutoRedirect = false });
     }
 
@@ -52,11 +51,10 @@ public abstract class AppTest : IDisposable
         return await Client.PostAsync(url, form);
     }
 
-    // Connect → the stand-in's dialog, answered → callback; gives the Facebook page it lands on.
     protected async Task<string> ConnectAsync(string answer)
     {
         var connect = await Client.GetAsync("/auth/facebook/connect");
-        var dialog = await stub.CreateClient(new() { AllowAutoRedirect = false }).GetAsync($"{connect.Headers.Location}&{answer}");
+        var dialog = await Stub.CreateClient(new() { AllowAutoRedirect = false }).GetAsync($"{connect.Headers.Location}&{answer}");
         return await ReadAsync(await Client.GetAsync(dialog.Headers.Location));
     }
 
@@ -81,10 +79,17 @@ public abstract class AppTest : IDisposable
         return PostAsync("/posts/create", form);
     }
 
+    protected async Task<PublishJob> WaitAsync(string caption, Func<PublishJob, bool> done)
+    {
+        for (var i = 0; i < 100 && !done(Job(caption)); i++)
+            await Task.Delay(100);
+        return Job(caption);
+    }
+
     public void Dispose()
     {
         app.Dispose();
-        stub.Dispose();
+        Stub.Dispose();
         SqliteConnection.ClearAllPools();
         Directory.Delete(folder, true);
     }

@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Net;
 using AllaNia.Models;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace AllaNia.Tests;
@@ -16,8 +18,7 @@ public sealed class AppTests : AppTest
         Assert.Contains("Shop An (ID", html);
         await ConnectAsync("decision=allow&name=An&pageNames=Quán An");
 
-        var account = Db(db => db.FacebookAccounts.Single());
-        Assert.True(account.TokenExpiresAtUtc > DateTime.UtcNow.AddDays(50));
+        Assert.True(Db(db => db.FacebookAccounts.Single()).TokenExpiresAtUtc > DateTime.UtcNow.AddDays(50));
         Assert.Equal([("Quán An", true), ("Shop An", false)], Db(db => db.FacebookPages.OrderBy(x => x.Name).Select(x => ValueTuple.Create(x.Name, x.IsActive)).ToList()));
     }
 
@@ -65,35 +66,53 @@ public sealed class AppTests : AppTest
         Assert.False(Db(db => db.Contents.Any()));
     }
 
-    [Fact]
-    public async Task Index_ListsJobsWithTheirCounts()
+    [Theory]
+    [InlineData("Text", null)]
+    [InlineData("Photo", "a.png")]
+    [InlineData("Reel", "a.mp4")]
+    public async Task APostCreatedNow_ReachesItsPage_AndItsDetailsShowTheLogsNewestFirst(string type, string? fileName)
     {
-        var pageId = await PageAsync();
-        await CreatePostAsync(pageId, "Text", "Bài một", Later);
-        await CreatePostAsync(pageId, "Text", "Bài hai", Later);
-        Db(db => db.PublishJobs.Where(x => x.Content.Caption == "Bài hai").ExecuteUpdate(s => s.SetProperty(x => x.Status, PublishStatus.Failed)));
+        await CreatePostAsync(await PageAsync(), type, "Chào", null, fileName);
 
-        var html = await ReadAsync(await Client.GetAsync("/posts"));
-
-        Assert.Contains("Chờ: 1 | Đang xử lý: 0 | Thành công: 0 | Thất bại: 1", html);
-        Assert.Contains("<td>Bài hai</td>", html);
+        var job = await WaitAsync("Chào", x => x.Status == PublishStatus.Success);
+        var (id, (caption, bytes)) = Stub.Services.GetRequiredService<ConcurrentDictionary<string, (string?, byte[])>>().Single();
+        Assert.Equal("Chào", caption);
+        Assert.Equal(fileName is null ? [] : new byte[] { 1, 2, 3 }, bytes);
+        var html = await ReadAsync(await Client.GetAsync($"/posts/details/{job.Id}"));
+        Assert.Matches($"Page: Trang An(.|\n)*: Đăng thành công, ID trên Facebook: {id}(.|\n)*: Bắt đầu", html);
+        Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync($"/posts/details/{Guid.NewGuid()}")).StatusCode);
     }
 
     [Fact]
-    public async Task Retry_QueuesAFailedJobAgainFromScratch()
+    public async Task ARefusedToken_CountsATry_AndTheThirdTryEndsFailed()
+    {
+        var pageId = await PageAsync();
+        Db(db => db.FacebookPages.ExecuteUpdate(s => s.SetProperty(x => x.AccessToken, "sai")));
+        await CreatePostAsync(pageId, "Text", "Bài", null);
+
+        var job = await WaitAsync("Bài", x => x.RetryCount == 1);
+        Assert.Equal((PublishStatus.Pending, "Invalid OAuth access token."), (job.Status, job.LastError));
+        Assert.Contains(Db(db => db.PublishLogs.ToList()), x => x.Message == "Lần thử 1 thất bại: Invalid OAuth access token.");
+
+        Db(db => db.PublishJobs.ExecuteUpdate(s => s.SetProperty(x => x.ScheduledAtUtc, DateTime.UtcNow).SetProperty(x => x.RetryCount, 2)));
+        job = await WaitAsync("Bài", x => x.Status == PublishStatus.Failed);
+        Assert.Equal((PublishStatus.Failed, 3), (job.Status, job.RetryCount));
+    }
+
+    [Fact]
+    public async Task Retry_PublishesAFailedJobAgain()
     {
         await CreatePostAsync(await PageAsync(), "Text", "Bài", Later);
-        Db(db => db.PublishJobs.ExecuteUpdate(s => s.SetProperty(x => x.Status, PublishStatus.Failed).SetProperty(x => x.RetryCount, 3)));
+        Db(db => db.PublishJobs.ExecuteUpdate(s => s.SetProperty(x => x.Status, PublishStatus.Failed).SetProperty(x => x.RetryCount, 3).SetProperty(x => x.LastError, "Lỗi")));
 
         Assert.Contains("Đã đưa Job trở lại hàng đợi.", await ReadAsync(await PostAsync($"/posts/retry/{Job("Bài").Id}")));
 
-        var job = Job("Bài");
-        Assert.Equal((PublishStatus.Pending, 0), (job.Status, job.RetryCount));
-        Assert.True(job.ScheduledAtUtc <= DateTime.UtcNow);
+        var job = await WaitAsync("Bài", x => x.Status == PublishStatus.Success);
+        Assert.Equal((PublishStatus.Success, 0, null), (job.Status, job.RetryCount, job.LastError));
     }
 
     [Fact]
-    public async Task Cancel_CancelsAJob_ButNotOneBeingProcessed()
+    public async Task Cancel_StopsAJobForGood_ButNotOneBeingProcessed_AndTheListCountsTheRest()
     {
         var pageId = await PageAsync();
         await CreatePostAsync(pageId, "Text", "Hủy", Later);
@@ -102,25 +121,13 @@ public sealed class AppTests : AppTest
 
         Assert.Contains("Đã hủy Job.", await ReadAsync(await PostAsync($"/posts/cancel/{Job("Hủy").Id}")));
         Assert.Contains("Job đang được xử lý", await ReadAsync(await PostAsync($"/posts/cancel/{Job("Chạy").Id}")));
+        Db(db => db.PublishJobs.ExecuteUpdate(s => s.SetProperty(x => x.ScheduledAtUtc, DateTime.UtcNow.AddMinutes(-1))));
+        await CreatePostAsync(pageId, "Text", "Đăng", null);
+
+        await WaitAsync("Đăng", x => x.Status == PublishStatus.Success);
         Assert.Equal((PublishStatus.Cancelled, PublishStatus.Processing), (Job("Hủy").Status, Job("Chạy").Status));
-    }
-
-    [Fact]
-    public async Task Details_ShowsTheJobWithItsLogsNewestFirst_And404ForAnUnknownJob()
-    {
-        await CreatePostAsync(await PageAsync(), "Text", "Bài", Later);
-        var jobId = Job("Bài").Id;
-        Db(db =>
-        {
-            db.PublishLogs.Add(new PublishLog { PublishJobId = jobId, CreatedAtUtc = DateTime.UtcNow.AddMinutes(-1), Message = "Cũ" });
-            db.PublishLogs.Add(new PublishLog { PublishJobId = jobId, CreatedAtUtc = DateTime.UtcNow, Message = "Mới" });
-            return db.SaveChanges();
-        });
-
-        var html = await ReadAsync(await Client.GetAsync($"/posts/details/{jobId}"));
-
-        Assert.Contains("Page: Trang An", html);
-        Assert.Matches("Mới.*Cũ", html.ReplaceLineEndings(""));
-        Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync($"/posts/details/{Guid.NewGuid()}")).StatusCode);
+        var html = await ReadAsync(await Client.GetAsync("/posts"));
+        Assert.Contains("Chờ: 0 | Đang xử lý: 1 | Thành công: 1 | Thất bại: 0", html);
+        Assert.Contains("<td>Hủy</td>", html);
     }
 }

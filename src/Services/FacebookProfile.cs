@@ -1,3 +1,0 @@
-namespace AllaNia.Services;
-
-public sealed record FacebookProfile(string Id, string Name);

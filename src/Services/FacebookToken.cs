@@ -1,3 +1,0 @@
-namespace AllaNia.Services;
-
-public sealed record FacebookToken(string AccessToken, long? ExpiresInSeconds);
