@@ -17,9 +17,7 @@ public sealed class PostsController(
     [HttpGet("create")]
     public async Task<IActionResult> Create(CancellationToken cancellationToken)
     {
-        var pages = await GetPagesAsync(cancellationToken);
-
-        return View(pages);
+        return View(await GetPagesAsync(cancellationToken));
     }
 
     [HttpPost("create")]
@@ -99,9 +97,7 @@ public sealed class PostsController(
 
         if (!ModelState.IsValid)
         {
-            var invalidModelPages = await GetPagesAsync(cancellationToken);
-
-            return View("Create", invalidModelPages);
+            return View("Create", await GetPagesAsync(cancellationToken));
         }
 
         var selectedPages = await db.FacebookPages
