@@ -38,8 +38,7 @@ public sealed class FacebookAuthController : Controller
         var state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         HttpContext.Session.SetString(StateSessionKey, state);
         var redirectUri = BuildCallbackUrl();
-        var loginUrl = oauth.BuildLoginUrl(redirectUri, state);
-        return Redirect(loginUrl);
+        return Redirect(oauth.BuildLoginUrl(redirectUri, state));
     }
 
     [HttpGet("callback")]
@@ -104,7 +103,6 @@ public sealed class FacebookAuthController : Controller
 
     private string BuildCallbackUrl()
     {
-        var path = options.Value.OAuthCallbackPath;
-        return $"{Request.Scheme}://{Request.Host}{path}";
+        return $"{Request.Scheme}://{Request.Host}{options.Value.OAuthCallbackPath}";
     }
 }
